@@ -71,6 +71,22 @@ namespace UndergroundPipes
         }
 
         /// <summary>
+        /// Starts the panel for the session from the game's services, apart from the hover read-out, so a
+        /// clicked pipe gets its panel even when the read-out could not start.
+        /// </summary>
+        public static void BeginSession(DependencyResolver resolver)
+        {
+            try
+            {
+                Initialize(resolver.Resolve<CameraController>(), resolver.Resolve<UiRoot>(), resolver.Resolve<ProductsSlimIdManager>());
+            }
+            catch (System.Exception e)
+            {
+                Log.Warning("[UndergroundPipes] Pipe inspector is not available during EarlyInit: " + e.Message);
+            }
+        }
+
+        /// <summary>
         /// Latch the readout onto a specific pipe and show it.
         /// </summary>
         public static void LatchTo(Transport pipe)

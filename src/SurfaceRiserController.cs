@@ -66,7 +66,7 @@ namespace UndergroundPipes
             s_cursor = cursor; s_occupancy = occupancy; s_slimIds = slimIds; s_terrain = terrain;
             s_camera = camera; s_uiRoot = uiRoot; s_shortcuts = shortcuts;
             s_visible = false; s_shownSlim = -1;
-            TransportInspectorPanel.Initialize(camera, slimIds);
+            PipeInspectorPanel.Initialize(camera, uiRoot, slimIds);
         }
 
         public static void Tick()

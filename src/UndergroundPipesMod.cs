@@ -135,7 +135,7 @@ namespace UndergroundPipes
             // These two calls sit outside any try block, so an exception here stops the rest of
             // EarlyInit, including the Harmony patching.
             ModSettingsHud.Initialize(resolver);
-            TransportInspectorPanel.BeginSession(resolver);
+            PipeInspectorPanel.BeginSession(resolver);
             try { UndergroundPipeOverlayTicker.EnsureExists(); } catch { }
 
             // We apply once per process to be safe against double-init paths.
@@ -373,6 +373,82 @@ namespace UndergroundPipes
                 InvalidOpSound(__instance).Play();
             }
             return false;
+        }
+    }
+
+    // -----------------------------------------------------------------
+    //  TransportPreviewVisualizer.Show / Clear
+    // -----------------------------------------------------------------
+    // The buried parts of the planned route are drawn as x-ray ghosts
+    // beside the game's own preview, and go with it.
+    [HarmonyPatch(typeof(TransportPreviewVisualizer), nameof(TransportPreviewVisualizer.Show))]
+    internal static class BuriedPipePreviewShowPatch
+    {
+        /// <summary>
+        /// ___m_previewManager is the visualizer's private field, bound by name.
+        /// </summary>
+        private static void Postfix(
+            TransportPreviewVisualizer __instance,
+            TransportPreviewSpec spec,
+            TransportPreviewManager ___m_previewManager)
+        {
+            UndergroundPipeOverlay.ShowFor(__instance, spec, ___m_previewManager);
+        }
+    }
+
+    [HarmonyPatch(typeof(TransportPreviewVisualizer), nameof(TransportPreviewVisualizer.Clear))]
+    internal static class BuriedPipePreviewClearPatch
+    {
+        private static void Postfix(TransportPreviewVisualizer __instance)
+        {
+            UndergroundPipeOverlay.ClearFor(__instance);
+        }
+    }
+
+    // -----------------------------------------------------------------
+    //  TransportBuildController.InputUpdate, DeleteToolController.InputUpdate
+    // -----------------------------------------------------------------
+    // While a build or delete tool is active, it drives the world x-ray
+    // each frame in place of the ticker's persistent refresh.
+    [HarmonyPatch(typeof(TransportBuildController), nameof(TransportBuildController.InputUpdate))]
+    internal static class BuildToolXrayPatch
+    {
+        private static void Postfix(TransportBuildController __instance)
+        {
+            UndergroundPipeNetworkOverlay.Update(__instance);
+        }
+    }
+
+    [HarmonyPatch(typeof(DeleteToolController), nameof(DeleteToolController.InputUpdate))]
+    internal static class DeleteToolXrayPatch
+    {
+        private static void Postfix()
+        {
+            UndergroundPipeNetworkOverlay.UpdateForDeleteTool();
+        }
+    }
+
+    // -----------------------------------------------------------------
+    //  TransportInspector.openFor
+    // -----------------------------------------------------------------
+    // Latches the left-hand pipe panel to a clicked transport that can be
+    // buried. It has no [HarmonyPatch] attribute: EarlyInit applies it
+    // through Apply, so PatchAll does not apply it a second time.
+    internal static class TransportInspectorPatch
+    {
+        public static void Apply(Harmony harmony)
+        {
+            harmony.Patch(
+                AccessTools.Method(typeof(TransportInspector), "openFor"),
+                postfix: new HarmonyMethod(typeof(TransportInspectorPatch), nameof(Postfix)));
+        }
+
+        private static void Postfix(Transport transport)
+        {
+            if (transport?.Prototype != null && transport.Prototype.CanBeBuried)
+            {
+                PipeInspectorPanel.LatchTo(transport);
+            }
         }
     }
 }

@@ -590,7 +590,7 @@ internal sealed class UndergroundPipeOverlayTicker : MonoBehaviour {
 		// Each helper is guarded on its own, so one that throws does not stop the others or the
 		// refresh.
 		try { SurfaceRiserController.Tick(); } catch {}
-		try { TransportInspectorPanel.Tick(); } catch {}
+		try { PipeInspectorPanel.Tick(); } catch {}
 		try { ModSettingsHud.EnsureBuilt(); } catch {}
 		// The world overlay refreshes every 10th frame to limit rebuild cost. Tool-driven updates
 		// still run every frame.
