@@ -182,12 +182,16 @@ public sealed class World
         world.Ui.Descendants<ButtonIcon>().First(button => button.Render() == "([Tank])").Click();
         world.Print($"pipe clicked, 12 frames; its tank end button clicked: camera at {world.Camera.Position}");
 
+        world.Cursor.Tile = new Tile2i(15, 10);
         world.ClickToggle("Colour by product");
+        world.RunFrames(10);
+        world.Print("cursor over bare ground, colour by product on");
         world.ClickToggle("Building icons");
+        world.Cursor.Tile = new Tile2i(7, 5);
         world.RunFrames(10);
-        world.Print("colour by product on, building icons off");
+        world.Print("cursor back over the pipe, building icons off");
         world.ClickToggle("X-ray");
-        world.RunFrames(10);
+        world.RunFrames(1);
         world.Print("x-ray off");
         world.ClickToggle("X-ray");
         world.Entities.Destroy(world.Pipe);

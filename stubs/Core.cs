@@ -464,11 +464,6 @@ namespace Mafi.Core.Factory.Transports
         {
             blockingEntity = Option<IStaticEntity>.None;
             ReadOnlySpan<Tile3i> tiles = trajectory.OccupiedTiles.AsSlice;
-            if (m_occupancyManager.AreTilesSelfColliding(tiles))
-            {
-                error = new LocStrFormatted("The transport crosses itself");
-                return false;
-            }
             foreach (Tile3i tile in tiles)
             {
                 if (!trajectory.TransportProto.CanBeBuried && tile.Z < m_terrain.GetHeight(tile.Xy).Value)
@@ -483,6 +478,11 @@ namespace Mafi.Core.Factory.Transports
                     blockingEntity = Option<IStaticEntity>.Some(occupant);
                     return false;
                 }
+            }
+            if (m_occupancyManager.AreTilesSelfColliding(tiles))
+            {
+                error = new LocStrFormatted("The transport crosses itself");
+                return false;
             }
             error = LocStrFormatted.Empty;
             return true;
