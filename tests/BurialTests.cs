@@ -49,9 +49,11 @@ public class BurialTests
     public void BuriedRunsAreSplitWhereTheRouteComesUpAndMeasuredFromTheTerrain()
     {
         World world = new World();
+        // A hill under the stretch at the surface, and under the deep end.
+        world.Terrain.SetHeight(new Tile2i(3, 0), new HeightTilesI(1));
         world.Terrain.SetHeight(new Tile2i(6, 0), new HeightTilesI(2));
         TransportTrajectory route = Route(PipeT1, T(0, 0, 0), T(0, 0, -1), T(2, 0, -1), T(2, 0, 0), T(4, 0, 0), T(4, 0, -2), T(6, 0, -2));
-        Assert.Equal(new[] { "(0, 0, -1) (1, 0, -1) (2, 0, -1)", "(4, 0, -1) (4, 0, -2) (5, 0, -2) (6, 0, -2)" },
+        Assert.Equal(new[] { "(0, 0, -1) (1, 0, -1) (2, 0, -1)", "(3, 0, 0)", "(4, 0, -1) (4, 0, -2) (5, 0, -2) (6, 0, -2)" },
             UndergroundPipeRules.CreateBuriedSubTrajectories(route, world.Terrain).Select(run => string.Join(" ", run.OccupiedTiles.AsSlice.ToArray())));
         Assert.Equal(4, UndergroundPipeRules.GetMaxBuriedDepth(route, world.Terrain));
         TransportTrajectory surface = Route(PipeT1, T(0, 1, 0), T(5, 1, 0));
