@@ -110,8 +110,12 @@ public sealed class World
         .Where(go => go.name.StartsWith("Underground pipe"))
         .Select(go => (go.name, go.GetComponentsInChildren<Renderer>(true)[0].sharedMaterials[0].color)).ToList();
 
-    public void ClickToggle(string name) =>
-        Ui.Descendants<Row>().First(row => row.Render().Contains(name + ":")).Descendants<ButtonIcon>().First().Click();
+    // The HUD's toggles from the top, by their English names; the host clicks by place, as their words may be translated.
+    private static readonly string[] s_toggles = { "X-ray", "Hover read-out", "Inspector", "Building icons", "Colour by product" };
+
+    public void ClickToggle(string name) => Ui.Descendants<Row>()
+        .Where(row => row.Descendants<Label>().Any() && row.Descendants<ButtonIcon>().Any())
+        .ElementAt(Array.IndexOf(s_toggles, name)).Descendants<ButtonIcon>().Single().Click();
 
     public void Print(string step)
     {
