@@ -225,12 +225,7 @@ namespace Mafi.Core.Mods
 
     public abstract class DataOnlyMod
     {
-        protected DataOnlyMod(ModManifest manifest)
-        {
-            Manifest = manifest;
-        }
-
-        public ModManifest Manifest { get; }
+        protected DataOnlyMod(ModManifest manifest) { }
 
         // The mod folder's config.json; null when the folder has none.
         public JsonConfig JsonConfig { get; internal set; }

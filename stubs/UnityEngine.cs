@@ -122,12 +122,8 @@ namespace UnityEngine
         // Every stand-in shader has a _Color property; the rest are added as they are set.
         private readonly Dictionary<string, object> m_properties = new Dictionary<string, object> { ["_Color"] = new Color(1f, 1f, 1f, 1f) };
 
-        public Material(Shader shader)
-        {
-            this.shader = shader;
-        }
-
-        public Shader shader { get; }
+        // Nothing is drawn, so the shader is not kept.
+        public Material(Shader shader) { }
 
         public int renderQueue { get; set; }
 
