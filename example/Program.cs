@@ -62,7 +62,7 @@ public sealed class World
         Transports = new TransportsManager(Entities, Occupancy, Terrain);
         Cursor = new TerrainCursor(Terrain);
         BuildTool = new TransportBuildController(Cursor, Terrain, Occupancy);
-        DeleteTool = new DeleteToolController(Cursor, Occupancy);
+        DeleteTool = new DeleteToolController();
         Preview = new TransportPreviewVisualizer(new TransportPreviewManager(Terrain, new LayoutEntityPreviewManager()));
 
         // A tank feeds a boiler through a pipe two tiles under the ground, under a road.

@@ -2,7 +2,6 @@
 // objects so that what is drawn can be read back, and the tools expose the members the game's input calls.
 using System.Runtime.CompilerServices;
 using Mafi.Core.Entities;
-using Mafi.Core.Entities.Static;
 using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Ports.Io;
@@ -289,28 +288,11 @@ namespace Mafi.Unity.Ui.Controllers
         }
     }
 
-    // The delete tool. The host calls InputUpdate on each frame while the tool is active.
+    // The delete tool. The host calls InputUpdate on each frame while the tool is active; the stand-in deletes
+    // nothing, so its update has no work of its own.
     public sealed class DeleteToolController
     {
-        private readonly TerrainCursor m_terrainCursor;
-        private readonly TerrainOccupancyManager m_occupancy;
-
-        public DeleteToolController(TerrainCursor terrainCursor, TerrainOccupancyManager occupancy)
-        {
-            m_terrainCursor = terrainCursor;
-            m_occupancy = occupancy;
-        }
-
-        // The entity at the surface under the cursor, which a click would delete.
-        public IStaticEntity Hovered { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void InputUpdate()
-        {
-            Tile3f position = default;
-            IStaticEntity hovered = null;
-            Hovered = m_terrainCursor.TryComputeCurrentPosition(ref position)
-                && m_occupancy.TryGetOccupyingEntityInRange(position.Tile3i, ThicknessTilesI.One, ref hovered, null) ? hovered : null;
-        }
+        public void InputUpdate() { }
     }
 }
