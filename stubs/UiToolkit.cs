@@ -1,6 +1,6 @@
 // Stand-in for the game's UI toolkit (Mafi.Unity.UiToolkit, Mafi.Unity.Ui.Library), which can't be had here:
 // components form a tree under UiRoot, Render gives the text a player would see on screen, and buttons can be
-// clicked by the host. Styles are kept but nothing is laid out.
+// clicked by the host. Nothing is laid out, so styles are accepted and dropped.
 using Mafi.Core.Prototypes;
 using Mafi.Localization;
 using Mafi.Unity.Camera;
@@ -18,8 +18,6 @@ namespace Mafi.Unity.UiToolkit
     public abstract class UiComponent
     {
         private readonly List<UiComponent> m_children = new List<UiComponent>();
-
-        public Dictionary<string, object> Style { get; } = new Dictionary<string, object>();
 
         public bool IsVisible { get; private set; } = true;
 
@@ -41,22 +39,16 @@ namespace Mafi.Unity.UiToolkit
 
     public static class UiComponentStyles
     {
-        public static T Size<T>(this T component, Px size) where T : UiComponent => with(component, "size", size);
+        public static T Size<T>(this T component, Px size) where T : UiComponent => component;
 
-        public static T Width<T>(this T component, Px width) where T : UiComponent => with(component, "width", width);
+        public static T Width<T>(this T component, Px width) where T : UiComponent => component;
 
-        public static T NoShrink<T>(this T component) where T : UiComponent => with(component, "flex-shrink", 0);
+        public static T NoShrink<T>(this T component) where T : UiComponent => component;
 
-        public static T AlignItemsCenter<T>(this T component) where T : UiComponent => with(component, "align-items", "center");
+        public static T AlignItemsCenter<T>(this T component) where T : UiComponent => component;
 
         public static T AbsolutePosition<T>(this T component, Px? top, Px? right, Px? bottom, Px? left) where T : UiComponent =>
-            with(component, "position", (top, right, bottom, left));
-
-        private static T with<T>(T component, string key, object value) where T : UiComponent
-        {
-            component.Style[key] = value;
-            return component;
-        }
+            component;
     }
 
     public sealed class UiRoot : UiComponent
@@ -113,7 +105,6 @@ namespace Mafi.Unity.UiToolkit.Component
 
         public ButtonIcon(Button style, string iconPath, Action onClick)
         {
-            Style["button"] = style;
             Icon = new Icon(iconPath);
             Add(Icon);
             m_onClick = onClick;
@@ -138,10 +129,7 @@ namespace Mafi.Unity.UiToolkit.Library
 {
     public sealed class Row : UiComponent
     {
-        public Row(Px gap)
-        {
-            Style["gap"] = gap;
-        }
+        public Row(Px gap) { }
 
         protected override string render() => renderChildren("  ");
     }

@@ -15,13 +15,12 @@ namespace Mafi.Unity
 {
     public sealed class LinesFactory { }
 
+    // Nothing is drawn, so a highlight leaves no trace.
     public sealed class ObjectHighlighter
     {
-        private readonly Dictionary<GameObject, ColorRgba> m_highlights = new Dictionary<GameObject, ColorRgba>();
+        public void Highlight(GameObject go, ColorRgba color) { }
 
-        public void Highlight(GameObject go, ColorRgba color) => m_highlights[go] = color;
-
-        public void RemoveAllHighlights(GameObject go) => m_highlights.Remove(go);
+        public void RemoveAllHighlights(GameObject go) { }
     }
 }
 
@@ -71,11 +70,9 @@ namespace Mafi.Unity.InputControl
 
     public sealed class ShortcutsManager { }
 
-    // The game's inspector window for a transport.
+    // The game's inspector window for a transport; the stand-in draws no window of its own.
     public sealed class TransportInspector
     {
-        public Transport Inspected { get; private set; }
-
         // What the game's click on an entity in the world calls.
         public void OnEntityClicked(IEntity entity)
         {
@@ -83,7 +80,7 @@ namespace Mafi.Unity.InputControl
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void openFor(Transport transport) => Inspected = transport;
+        private void openFor(Transport transport) { }
     }
 }
 
@@ -193,7 +190,6 @@ namespace Mafi.Unity.Ports.Io
         public const string ICON_PORT_CAN_CONNECT = "Assets/Unity/UserInterface/Ports/CanConnect.svg";
 
         private readonly Dictionary<uint, IoPortVisual> m_shown = new Dictionary<uint, IoPortVisual>();
-        private readonly Dictionary<uint, PortHighlightSpec> m_highlights = new Dictionary<uint, PortHighlightSpec>();
         private uint m_lastId;
 
         public IReadOnlyDictionary<uint, IoPortVisual> ShownPorts => m_shown;
@@ -206,13 +202,10 @@ namespace Mafi.Unity.Ports.Io
 
         public void HidePortImmediate(uint visualId) => m_shown.Remove(visualId);
 
-        public PortHighlightData HighlightPortVisual(uint visualId, PortHighlightSpec spec)
-        {
-            m_highlights[visualId] = spec;
-            return new PortHighlightData(visualId, spec);
-        }
+        // Nothing is drawn, so a highlight is only handed back.
+        public PortHighlightData HighlightPortVisual(uint visualId, PortHighlightSpec spec) => new PortHighlightData(visualId, spec);
 
-        public void RemovePortVisualHighlight(PortHighlightData highlight) => m_highlights.Remove(highlight.VisualId);
+        public void RemovePortVisualHighlight(PortHighlightData highlight) { }
     }
 }
 
