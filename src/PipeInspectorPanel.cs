@@ -111,7 +111,8 @@ namespace UndergroundPipes
             s_lastSteps = safeSteps(pipe); s_lastSampleTime = Time.unscaledTime; s_ratePerSec = 0;
             // s_lastStorage is not reset here; the buffer text is compared fresh against its own
             // value.
-            s_shownSlim = -1; s_lastInfo = null; s_lastFlow = null;   // force a refresh from whatever pipe is clicked NOW
+            // int.MinValue, not -1: an empty pipe's -1 must still clear the last pipe's icon.
+            s_shownSlim = int.MinValue; s_lastInfo = null; s_lastFlow = null;   // force a refresh from whatever pipe is clicked NOW
             refresh(); show(); applyPosition();
         }
 

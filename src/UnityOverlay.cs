@@ -78,13 +78,16 @@ internal static class UndergroundPipeOverlay {
 			return;
 		}
 		// The state is tied weakly to the visualizer, but ActiveStates holds it strongly so
-		// ClearAll can still reach it, so states are never released.
+		// ClearAll can still reach it, until ClearFor releases it.
 		States.GetValue(visualizer, (TransportPreviewVisualizer _) => createState()).SetXrayObjects(models, zipperPreviews);
 	}
 
 	public static void ClearFor(TransportPreviewVisualizer visualizer) {
 		if (States.TryGetValue(visualizer, out OverlayState overlayState)) {
 			overlayState.Clear();
+			// The cleared state holds nothing, so it is released; the next ShowFor makes a new one.
+			States.Remove(visualizer);
+			ActiveStates.Remove(overlayState);
 		}
 	}
 

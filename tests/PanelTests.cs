@@ -45,6 +45,10 @@ public class PanelTests
         world.Inspector.OnEntityClicked(world.Add(Conveyor, T(1, 1, 0), T(3, 1, 0)));
         world.RunFrames(1);
         Assert.Equal(shown, world.Ui.Render());
+        // An empty pipe clicked after a full one clears the product icon.
+        world.Inspector.OnEntityClicked(world.OpenPipe);
+        Assert.Contains("()  ()\n(empty)   x0 (0%)", world.Ui.Render());
+        world.Inspector.OnEntityClicked(world.Pipe);
 
         UndergroundPipeSettings.ShowInspector = false;
         world.RunFrames(1);
